@@ -2,6 +2,7 @@ using System; using System.Collections.Generic; using System.IO; using System.Li
 public class DownloadTests : IDisposable {
     readonly byte[] body = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
     readonly HttpListener listener = new HttpListener(); readonly int port; readonly string path;
+    readonly List<string> notes = new List<string>();
     string contentRange; // the Content-Range a resumed answer carries; null for the right one
     public DownloadTests() {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
@@ -16,7 +17,7 @@ public class DownloadTests : IDisposable {
     }
     public void Dispose() { listener.Close(); }
     Program.Package Package(string host, string sha256 = null) { using (SHA256 hasher = SHA256.Create()) return new Program.Package { name = "Test", file = "file.bin", size = "1000", sha256 = sha256 ?? BitConverter.ToString(hasher.ComputeHash(body)).Replace("-", ""), mirror_url = "http://" + host + ":" + port + "/file.bin" }; }
-    List<string> Download(Program.Package package) { List<string> notes = new List<string>(); Sandbox.Call("Download", package, path, (Action<string>)notes.Add); return notes; }
+    List<string> Download(Program.Package package) { Sandbox.Call("Download", package, path, (Action<string>)notes.Add); return notes; }
 
     [Fact] public void DownloadFetchesTheWholeFile() {
         Assert.Equal(new[] { "Test: загрузка · localhost" }, Download(Package("localhost")));
@@ -32,8 +33,7 @@ public class DownloadTests : IDisposable {
     }
 
     [Fact] public void DownloadGivesUpAfterThreeHashMismatchesAndLeavesNoFile() {
-        List<string> notes = new List<string>(); Program.Package package = Package("localhost", new string('0', 64));
-        Assert.Equal("SHA-256 скачанного файла не совпадает.", Assert.Throws<IOException>(() => Sandbox.Call("Download", package, path, (Action<string>)notes.Add)).Message);
+        Assert.Equal("SHA-256 скачанного файла не совпадает.", Assert.Throws<IOException>(() => Download(Package("localhost", new string('0', 64)))).Message);
         Assert.Equal(5, notes.Count); Assert.False(File.Exists(path));
     }
 
