@@ -1,6 +1,6 @@
 using System; using System.Collections.Generic; using System.IO; using System.Web.Script.Serialization; using LanteDor.YandexWrapper; using Microsoft.Win32; using Xunit;
 public class InstallTests {
-    static readonly string Bundled = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Packages");
+    static readonly string Bundled = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Packages"), Setup = Path.Combine(Bundled, "Yandex.exe");
     static Program.Package[] Listed() { using (StreamReader reader = new StreamReader(typeof(Program).Assembly.GetManifestResourceStream("packages.json"))) return new JavaScriptSerializer().Deserialize<Program.Package[]>(reader.ReadToEnd()); }
     static string Installed() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Yandex", "YandexBrowser", "Application", "browser.exe"); }
 
@@ -29,21 +29,21 @@ public class InstallTests {
     }
 
     [Fact] public void RunSkipsABrowserThatIsAlreadyPresent() {
-        Sandbox.Fresh(); Directory.CreateDirectory(Path.GetDirectoryName(Installed())); File.Copy(Path.Combine(Bundled, "Yandex.exe"), Installed());
+        Sandbox.Fresh(); Directory.CreateDirectory(Path.GetDirectoryName(Installed())); File.Copy(Setup, Installed());
         List<string> lines = Sandbox.Run(Listed()[0]);
         Assert.Contains("Яндекс Браузер: уже установлен", lines); Assert.DoesNotContain("Яндекс Браузер: подготовка", lines); Assert.Equal("Установка завершена.", lines[lines.Count - 1]);
     }
 
     [Fact] public void SignatureRefusesAnUnsignedFileAndAnotherPublisher() {
-        Signature.Verify(Path.Combine(Bundled, "Yandex.exe"));
+        Signature.Verify(Setup);
         Assert.Equal("Windows не подтвердила подпись установщика: 0x800B0100", Assert.Throws<IOException>(() => Signature.Verify(typeof(Program).Assembly.Location)).Message);
         Assert.Equal("Установщик подписан другим издателем.", Assert.Throws<IOException>(() => Signature.Verify(typeof(FactAttribute).Assembly.Location)).Message);
     }
 
     [Fact] public void UsableAcceptsOnlyTheBrowserFileInThisProfile() {
         string folder = Sandbox.Fresh(), other = Path.Combine(Path.GetDirectoryName(Sandbox.Home), "other-user"); Directory.CreateDirectory(other);
-        File.Copy(Path.Combine(Bundled, "Yandex.exe"), Path.Combine(folder, "browser.exe")); File.Copy(Path.Combine(Bundled, "Yandex.exe"), Path.Combine(folder, "setup.exe"));
-        File.Copy(Path.Combine(Bundled, "Yandex.exe"), Path.Combine(other, "browser.exe"), true); Directory.CreateDirectory(Path.Combine(folder, "plain")); File.Copy(typeof(Program).Assembly.Location, Path.Combine(folder, "plain", "browser.exe"));
+        File.Copy(Setup, Path.Combine(folder, "browser.exe")); File.Copy(Setup, Path.Combine(folder, "setup.exe"));
+        File.Copy(Setup, Path.Combine(other, "browser.exe"), true); Directory.CreateDirectory(Path.Combine(folder, "plain")); File.Copy(typeof(Program).Assembly.Location, Path.Combine(folder, "plain", "browser.exe"));
         Assert.True(BrowserPresence.Usable(Path.Combine(folder, "browser.exe")));
         Assert.False(BrowserPresence.Usable(Path.Combine(folder, "setup.exe")));
         Assert.False(BrowserPresence.Usable(Path.Combine(other, "browser.exe")));
@@ -52,7 +52,7 @@ public class InstallTests {
 
     [Fact] public void FindFindsABrowserRegisteredOnlyUnderAppPaths() {
         string browser = Path.Combine(Sandbox.Fresh(), "browser.exe"), key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\browser.exe";
-        File.Copy(Path.Combine(Bundled, "Yandex.exe"), browser);
+        File.Copy(Setup, browser);
         Assert.Null(BrowserPresence.Find());
         try { using (RegistryKey k = Registry.CurrentUser.CreateSubKey(key)) k.SetValue(null, "\"" + browser + "\""); Assert.Equal(browser, BrowserPresence.Find()); }
         finally { Registry.CurrentUser.DeleteSubKeyTree(key, false); }

@@ -1,4 +1,4 @@
-using System; using System.Linq; using System.Reflection; using System.Threading; using System.Windows.Forms; using LanteDor.YandexWrapper; using Xunit;
+using System; using System.Linq; using System.Threading; using System.Windows.Forms; using Xunit;
 public class StartTests {
     [Fact] public void MainOpensTheWindowWithThePackagesOfTheEmbeddedList() {
         string title = null; string[] items = null; bool[] states = null; Exception error = null;
@@ -10,7 +10,7 @@ public class StartTests {
                 title = window.Text; items = list.Items.Cast<string>().ToArray(); states = Enumerable.Range(0, list.Items.Count).Select(list.GetItemChecked).ToArray(); window.Close();
             };
             Application.Idle += idle;
-            try { typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); } catch (Exception e) { error = e; }
+            try { Sandbox.Call("Main"); } catch (Exception e) { error = e; }
         });
         thread.SetApartmentState(ApartmentState.STA); thread.Start();
         Assert.True(thread.Join(60000), "the window did not close"); Assert.Null(error);
