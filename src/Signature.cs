@@ -16,8 +16,8 @@ namespace LanteDor.YandexWrapper {
             try { FileInfo file = new FileInfo { Size = (uint)Marshal.SizeOf<FileInfo>(), Path = w }; data = Marshal.AllocHGlobal(Marshal.SizeOf<FileInfo>()); Marshal.StructureToPtr(file, data, false); trust.Data = data;
                 // Any nonzero result rejects the file; the result is shown as eight hex digits.
                 int result = WinVerifyTrust(new IntPtr(-1), ref action, ref trust); if (result != 0) throw new IOException("Windows не подтвердила подпись установщика: 0x" + result.ToString("X8"));
-                // The publisher check reads the signing certificate's simple name.
-                using (X509Certificate2 certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path))) if (certificate.GetNameInfo(X509NameType.SimpleName, false).IndexOf("YANDEX", StringComparison.OrdinalIgnoreCase) < 0) throw new IOException("Установщик подписан другим издателем.");
+                // The publisher check reads the signing certificate's simple name, which must be the publisher's whole name.
+                using (X509Certificate2 certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path))) if (!string.Equals(certificate.GetNameInfo(X509NameType.SimpleName, false), "YANDEX LLC", StringComparison.OrdinalIgnoreCase)) throw new IOException("Установщик подписан другим издателем.");
             } finally { trust.StateAction = 2; if (trust.State != IntPtr.Zero) WinVerifyTrust(new IntPtr(-1), ref action, ref trust); if (data != IntPtr.Zero) Marshal.FreeHGlobal(data); Marshal.FreeCoTaskMem(w); }
         }
     }

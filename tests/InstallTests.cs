@@ -38,6 +38,8 @@ public class InstallTests {
         Signature.Verify(Setup);
         Assert.Equal("Windows не подтвердила подпись установщика: 0x800B0100", Assert.Throws<IOException>(() => Signature.Verify(typeof(Program).Assembly.Location)).Message);
         Assert.Equal("Установщик подписан другим издателем.", Assert.Throws<IOException>(() => Signature.Verify(typeof(FactAttribute).Assembly.Location)).Message);
+        // Signed by "YANDEX stand-in publisher": a name that holds the publisher's is not the publisher.
+        Assert.Equal("Установщик подписан другим издателем.", Assert.Throws<IOException>(() => Signature.Verify(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OtherPublisher.exe"))).Message);
     }
 
     [Fact] public void UsableAcceptsOnlyTheBrowserFileInThisProfile() {
