@@ -1,7 +1,6 @@
-using System; using System.Collections.Generic; using System.ComponentModel; using System.Diagnostics; using System.Drawing; using System.IO;
-using System.IO.Compression; using System.Linq; using System.Net;
-using System.Reflection; using System.Runtime.InteropServices; using System.Runtime.Serialization; using System.Security.Cryptography;
-using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks;
+using System; using System.Diagnostics; using System.Drawing; using System.IO;
+using System.Linq; using System.Net; using System.Security.Cryptography;
+using System.Threading; using System.Threading.Tasks;
 using System.Windows.Forms; using System.Web.Script.Serialization;
 
 namespace LanteDor.YandexWrapper {
