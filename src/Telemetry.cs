@@ -18,7 +18,7 @@ namespace LanteDor.YandexWrapper {
         internal static void RecordAndSend(InstallResult result) {
             try {
                 Directory.CreateDirectory(Root); string pc = PcId(); if (!ValidId(pc)) return;
-                Dictionary<string, string> fields = new Dictionary<string, string> { { "e", Guid.NewGuid().ToString("N") }, { "p", pc }, { "v", "0.3.2" }, { "s", "softbox" }, { "o", result.Outcome }, { "pre", result.Prior ? "1" : "0" }, { "post", result.Post ? "1" : "0" } };
+                Dictionary<string, string> fields = new Dictionary<string, string> { { "e", Guid.NewGuid().ToString("N") }, { "p", pc }, { "v", Program.Version }, { "s", "softbox" }, { "o", result.Outcome }, { "pre", result.Prior ? "1" : "0" }, { "post", result.Post ? "1" : "0" } };
                 // The version is sent only in dotted numeric form with two to four parts, such as
                 // 24.1.0.2.
                 if (Regex.IsMatch(result.BrowserVersion ?? "", @"^[0-9]+(?:\.[0-9]+){1,3}$")) fields["bv"] = result.BrowserVersion;
